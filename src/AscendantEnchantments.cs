@@ -1,12 +1,8 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using EpicLoot;
-using EpicLoot.Adventure.Feature;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Newtonsoft.Json;
@@ -128,7 +124,8 @@ internal static class Net
     internal static void Sound(string cue, Vector3 point) {
         if (router == null) return; var p=new ZPackage(); p.Write(cue); p.Write(point); router.InvokeRoutedRPC(ZRoutedRpc.Everybody,"AAE_Sound",p);
     }
-    internal static void Visual(string prefab, Vector3 point, Color color, float life, float size = 1f, ZDOID follow = default) {
+    internal static void Visual(string prefab, Vector3 point, Color? tint = null, float duration = 1f, float scale = 1f, ZDOID follow = default) {
+        Color color = tint ?? Color.white; float life = duration, size = scale;
         if (router == null) return; var p=new ZPackage();
         p.Write(prefab); p.Write(point); p.Write(color.r);p.Write(color.g);p.Write(color.b);p.Write(color.a); p.Write(life); p.Write(size); p.Write(follow);
         router.InvokeRoutedRPC(ZRoutedRpc.Everybody,"AAE_Visual",p);

@@ -1,4 +1,5 @@
-namespace AscendantEnchantments; using HarmonyLib; using Jotunn.Configs; using Newtonsoft.Json; using System.Collections.Generic; using UnityEngine;
+namespace AscendantEnchantments; using HarmonyLib; using Newtonsoft.Json; using System.Collections.Generic; using UnityEngine;
+public enum Kind{Ruler,Rampage,FlameKing,Oracle,DeepSleep,Flurry,Overdrive,Impact,Gale,Chariot}
  [JsonConverter(typeof(RuleJsonConverter))] public sealed class Rule{public string Weapon; public float Chance=.2f,GeneratedProcChance=0f,Multiplier=1,Radius=4,Duration=3,Delay=.1f,Cooldown=15,SecondaryMultiplier=1,FieldDuration=5,FieldMultiplier=.05f;
  public int Count=1,MaxCount=5; public float ActionSpeed=1,ReloadSpeed=1,Slow=.6f,HasteStep=.1f,HasteMax=1,Heal=.1f;} public sealed class Settings{ public int Revision;
  /// <summary>

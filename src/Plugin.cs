@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Logging;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
