@@ -9,15 +9,17 @@ namespace AscendantEnchantments;
 internal static class ControlHit
 {
     [HarmonyPrefix][HarmonyPriority(800)]
-    static void Prefix(Character __instance,HitData hit)
+    static void Prefix(Character __instance,HitData hit,out float __state)
     {
+        __state=__instance.GetHealth();
         try
         {
-            // Only plugin-generated hits are handled, and only the owner of the target's ZDO
-            // writes the markers.
-            if(!Plugin.Tags.TryGetValue(hit,out var s)||!s.Generated)return;
+            // Only stamped hits are handled, and only by the owner of the target's ZDO: a player's
+            // own hit is queued for confirmation, and plugin-generated hits write the markers.
+            if(!Plugin.Tags.TryGetValue(hit,out var s))return;
             var view=Plugin.View(__instance);
             if(view==null||!view.IsOwner())return;
+            if(!s.Generated){CombatQueue.Add(__instance,s);return;}
             var z=view.GetZDO();var now=ZNet.instance.GetTimeSeconds();
             // End times are stored as whole milliseconds. For example, now 100.5 s with Duration 3
             // stores 103500.
@@ -33,6 +35,22 @@ internal static class ControlHit
             }
         }
         catch(Exception e){CombatFault.Report("Hit control",e);}
+    }
+    /// <summary>
+    /// A spear strike (a generated Rampage hit whose ticket is the spear's id) is answered to the
+    /// peer that owns the actor, with whether it killed.
+    /// </summary>
+    [HarmonyPostfix]
+    static void Postfix(Character __instance,HitData hit,float __state)
+    {
+        try
+        {
+            if(!Plugin.Tags.TryGetValue(hit,out var s)||!s.Generated||s.Kind!=Kind.Rampage)return;
+            var view=Plugin.View(__instance);var actor=Plugin.View(Plugin.Find(s.Player));
+            if(view==null||!view.IsOwner()||actor==null)return;
+            Net.ConfirmSpearHit(actor.GetZDO().GetOwner(),s.Ticket,__instance.GetZDOID(),SpearPolicy.IsKill(__state,__instance.GetHealth()));
+        }
+        catch(Exception e){CombatFault.Report("Spear kill receipt",e);}
     }
 }
 internal static class ControlState

@@ -586,3 +586,58 @@ static class FireContext
         Context.Current = __state; return __exception;
     }
 }
+
+[HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+static class HitContext
+{
+    [HarmonyPrefix]
+    static void Prefix(HitData hit)
+    {
+        // A hit dealt while an attack's stamp is current carries that stamp; a hit that is already
+        // tagged, such as the plugin's own generated damage, keeps its own.
+        Stamp s = Context.Current;
+        if (s == null || hit == null || Plugin.Tags.TryGetValue(hit, out _)) return;
+        Plugin.Tag(hit, s);
+        SourceWeapons.Remember(s);
+    }
+}
+
+[HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
+static class ShotContext
+{
+    [HarmonyPrefix]
+    static void Prefix(HitData hitData, out bool __state)
+    {
+        __state = false;
+        Stamp s = Context.Current;
+        if (s == null || hitData == null) return;
+        // A Chariot shot spends the loaded round once, and that round hits for Multiplier times its
+        // damage.
+        if (s.Kind == Kind.Chariot && Runtime.ConsumeShell()) { hitData.ApplyModifier(Plugin.Rule(Kind.Chariot).Multiplier); __state = true; }
+        Plugin.Tag(hitData, s);
+    }
+    [HarmonyPostfix]
+    static void Postfix(Projectile __instance, Vector3 velocity, bool __state)
+    {
+        Stamp s = Context.Current;
+        if (s == null) return;
+        Context.Projectiles.Remove(__instance);
+        Context.Projectiles.Add(__instance, s);
+        SourceWeapons.Remember(s);
+        if (s.Kind == Kind.Impact) ImpactReload.Shot(s);
+        if (__state) Runtime.TrackShell(__instance, s);
+        // EchoShot sets its arrow up with no context, so an echo is never echoed.
+        if (s.Kind == Kind.Gale && Runtime.StormActive) Runtime.EchoShot(s, __instance.transform.position, velocity, __instance.gameObject.name.Replace("(Clone)", ""));
+    }
+}
+
+[HarmonyPatch(typeof(Projectile), "OnHit")]
+static class ShellHit
+{
+    [HarmonyPrefix]
+    static void Prefix(Projectile __instance, Collider collider, Vector3 hitPoint)
+    {
+        try { Runtime.ShellImpact(__instance, hitPoint, HitTarget.Resolve(collider)); }
+        catch (Exception error) { CombatFault.Report("Shell impact", error); }
+    }
+}
