@@ -1,8 +1,11 @@
 // The start: loads the plugin into a world on the stand-ins and, given a weapon, plays one attack
 // sequence (the same for every weapon) near two enemies and a tamed ally.
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EpicLoot;
 using UnityEngine;
 
@@ -12,13 +15,16 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab]"); return 2; }
+        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab [keepSeconds]]"); return 2; }
         Directory.CreateDirectory(args[0]);
         Host.Start(Path.GetFullPath(args[0]));
+        // Optionally the world keeps running in real time first, so the config folder can be edited meanwhile.
+        if (args.Length > 2) for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < float.Parse(args[2], CultureInfo.InvariantCulture); Thread.Sleep(20)) Host.Run(1);
         Console.WriteLine("Ready: " + AscendantEnchantments.Plugin.Ready);
         foreach (MagicItemEffectDefinition d in MagicItemEffectDefinitions.AllDefinitions.Values.Where(d => d.Type.StartsWith("AAE_")))
             Console.WriteLine($"Effect {d.Type}: {d.DisplayText}, allowed on {string.Join(",", d.Requirements.AllowedItemNames)}, exclusive {d.Requirements.ExclusiveSelf}");
         if (args.Length > 1) Sequence(args[1]);
+        foreach (ZRoutedRpc.Sent sent in ZRoutedRpc.instance.Outbox.Where(s => s.Method == "AAE_Config")) Console.WriteLine($"Sent AAE_Config to peer {sent.Target}, {sent.Payload.Length} bytes");
         Host.Stop();
         return 0;
     }
