@@ -12,12 +12,16 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab]"); return 2; }
+        bool dualWield = args.Contains("--dual-wield");
+        args = args.Where(a => a != "--dual-wield").ToArray();
+        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab] [--dual-wield]"); return 2; }
         Directory.CreateDirectory(args[0]);
-        Host.Start(Path.GetFullPath(args[0]));
+        Host.Start(Path.GetFullPath(args[0]), dualWield: dualWield);
         Console.WriteLine("Ready: " + AscendantEnchantments.Plugin.Ready);
         foreach (MagicItemEffectDefinition d in MagicItemEffectDefinitions.AllDefinitions.Values.Where(d => d.Type.StartsWith("AAE_")))
             Console.WriteLine($"Effect {d.Type}: {d.DisplayText}, allowed on {string.Join(",", d.Requirements.AllowedItemNames)}, exclusive {d.Requirements.ExclusiveSelf}");
+        var dualWieldable = AscendantEnchantments.Settings.Defaults().Effects.Values.Select(r => r.Weapon).Where(w => DualWieldCore.Equipment.SupportedWeapon(ObjectDB.instance.GetItemPrefab(w).GetComponent<ItemDrop>().m_itemData));
+        Console.WriteLine($"DualWieldCore {(dualWield ? "loaded" : "absent")}: dual-wieldable {string.Join(",", dualWieldable.DefaultIfEmpty("none"))}");
         if (args.Length > 1) Sequence(args[1]);
         Host.Stop();
         return 0;
@@ -27,6 +31,7 @@ public static class Program
     {
         Player player = Host.SpawnPlayer(weapon);
         Character[] others = { Host.SpawnEnemy("Greydwarf", new Vector3(0f, 0f, 1.8f)), Host.SpawnEnemy("Troll", new Vector3(1.2f, 0f, 2.6f)), Host.SpawnAlly(new Vector3(-1f, 0f, .5f)) };
+        foreach (Character c in others.Append(player)) c.gameObject.AddComponent<Speeds>();
         Host.Seconds(1f);
         Report("start", player, others);
         for (int i = 1; i <= 3; i++) { Host.Press(player); Host.Seconds(1.5f); Report("primary " + i, player, others); }
@@ -45,9 +50,23 @@ public static class Program
     static void Report(string step, Player player, Character[] others)
     {
         ItemDrop.ItemData weapon = player.GetCurrentWeapon();
-        string health = string.Join(", ", others.Select(c => $"{c.m_name} {c.GetHealth():0.#}{(c.IsDead() ? " (dead)" : "")}"));
-        Console.WriteLine($"[{Time.time:0.00}s] {step}: {health}; player {player.GetHealth():0.#} hp, {player.GetEitr():0.#} eitr, loaded {player.IsWeaponLoaded()}, round ready {AscendantEnchantments.ChariotStorage.Ready(weapon?.m_customData)}, arrows {player.GetInventory().CountItems("NyphrionArrow_CL")}");
+        string health = string.Join(", ", others.Select(c => $"{c.m_name} {c.GetHealth():0.#}{(c.IsDead() ? " (dead)" : "")}{Speeds.Seen(c)}"));
+        Console.WriteLine($"[{Time.time:0.00}s] {step}: {health}; player {player.GetHealth():0.#} hp{Speeds.Seen(player)}, {player.GetEitr():0.#} eitr, loaded {player.IsWeaponLoaded()}, round ready {AscendantEnchantments.ChariotStorage.Ready(weapon?.m_customData)}, arrows {player.GetInventory().CountItems("NyphrionArrow_CL")}");
         foreach (string message in MessageHud.instance.m_shown) Console.WriteLine("  message: " + message);
         MessageHud.instance.m_shown.Clear();
+    }
+
+    /// <summary>The animation speeds a character ran at during a step, and its movement factor now (shown when not 1).</summary>
+    class Speeds : MonoBehaviour
+    {
+        float min = 1f, max = 1f;
+        void FixedUpdate() { var a = GetComponent<Animator>(); min = Mathf.Min(min, a.speed); max = Mathf.Max(max, a.speed); }
+        public static string Seen(Character c)
+        {
+            var s = c.GetComponent<Speeds>();
+            string seen = c.IsDead() ? "" : (s.min != 1f || s.max != 1f ? $" (animation x{s.min:0.##}-{s.max:0.##})" : "") + (c.GetRunSpeedFactor() != 1f ? $" (movement x{c.GetRunSpeedFactor():0.##})" : "");
+            s.min = s.max = 1f;
+            return seen;
+        }
     }
 }

@@ -36,7 +36,7 @@ namespace AscendedArsenal
             var shred = Effect("Excevior_ShredSpecial", new Color(.6f, .15f, 1f));
             var prisExplosions = new[] { Effect("Prisvallia_Explosion1", new Color(1f, .4f, .9f), 1.5f), Effect("Prisvallia_Explosion2", new Color(.5f, .4f, 1f), 1.5f) };
             var prisAoe = AreaOfEffect("Prisvallia_Aoe", new Color(.85f, .45f, 1f), ttl: 4f, radius: 4f, interval: .5f, new HitData.DamageTypes { m_spirit = 12f, m_lightning = 8f });
-            var lava = AreaOfEffect("Ignavius_Aoe", new Color(1f, .3f, .02f), ttl: 1f, radius: 3f, interval: 1f, new HitData.DamageTypes { m_fire = 40f, m_blunt = 10f });
+            var lava = AreaOfEffect("Ignavius_Aoe", new Color(1f, .3f, .02f), ttl: 1f, radius: 3f, interval: 1f, new HitData.DamageTypes { m_fire = 40f, m_blunt = 10f }, friendly: true); // lava burns everyone near
 
             // Projectiles; their hit effects are scene prefabs too.
             var quelShot = Shot("QuelTaliaAwakened_Projectile", new Color(.4f, .9f, 1f), null, Effect("QuelTalia_IceStrike", new Color(.4f, .9f, 1f)));
@@ -130,11 +130,11 @@ namespace AscendedArsenal
             return go;
         }
 
-        GameObject AreaOfEffect(string name, Color color, float ttl, float radius, float interval, HitData.DamageTypes damage)
+        GameObject AreaOfEffect(string name, Color color, float ttl, float radius, float interval, HitData.DamageTypes damage, bool friendly = false)
         {
             var go = Effect(name, color, ttl, timed: false);
             var aoe = go.AddComponent<Aoe>();
-            aoe.m_ttl = ttl; aoe.m_radius = radius; aoe.m_hitInterval = interval; aoe.m_damage = damage;
+            aoe.m_ttl = ttl; aoe.m_radius = radius; aoe.m_hitInterval = interval; aoe.m_damage = damage; aoe.m_hitFriendly = friendly;
             return go;
         }
 

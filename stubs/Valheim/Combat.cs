@@ -283,7 +283,8 @@ public class Aoe : MonoBehaviour
     public float m_radius = 4f;
     public HitData.DamageTypes m_damage;
     public float m_hitInterval; // 0: hits once
-    public Character m_owner;   // the attacker; with an owner only its enemies are hit
+    public Character m_owner;   // the attacker; with an owner only its enemies are hit, unless m_hitFriendly
+    public bool m_hitFriendly;  // friendly fire: also hits the owner and the owner's side
 
     private ZNetView m_nview;
     private float m_age, m_hitTimer;
@@ -304,7 +305,7 @@ public class Aoe : MonoBehaviour
             m_hitTimer = m_hitInterval;
             foreach (var c in Character.GetAllCharacters().ToArray())
             {
-                if (!c || c.IsDead() || c == m_owner || (m_owner && !BaseAI.IsEnemy(m_owner, c))) continue;
+                if (!c || c.IsDead() || (!m_hitFriendly && (c == m_owner || (m_owner && !BaseAI.IsEnemy(m_owner, c))))) continue;
                 var collider = c.GetComponent<Collider>();
                 if (collider && c.BodyDistance(transform.position) <= m_radius) OnHit(collider, c.GetCenterPoint());
             }
