@@ -395,6 +395,7 @@ internal static class Runtime
 			Plugin.View(p)?.GetZDO()?.Set("aae_storm_end", (long)((ZNet.instance.GetTimeSeconds() + r.Duration) * 1000));
 			stormReady = stormEnd + r.Cooldown;
 			Buff(p, "AAE_Storm", "$aae_storm", "NyphrionEquip2", r.Duration);
+			Net.Visual(Visuals.BowAura, p.GetCenterPoint(), duration: r.Duration, follow: p.GetZDOID());
 			Net.Sound("Ready", p.GetCenterPoint());
 			return true;
 		}
