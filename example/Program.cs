@@ -42,11 +42,14 @@ public static class Program
         Report("secondary again", player, others);
     }
 
+    // Rampage's live spears (the plugin's own list).
+    static readonly System.Reflection.FieldInfo Spears = typeof(AscendantEnchantments.Runtime).GetField("spears", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
     static void Report(string step, Player player, Character[] others)
     {
         ItemDrop.ItemData weapon = player.GetCurrentWeapon();
         string health = string.Join(", ", others.Select(c => $"{c.m_name} {c.GetHealth():0.#}{(c.IsDead() ? " (dead)" : "")}"));
-        Console.WriteLine($"[{Time.time:0.00}s] {step}: {health}; player {player.GetHealth():0.#} hp, {player.GetEitr():0.#} eitr, loaded {player.IsWeaponLoaded()}, round ready {AscendantEnchantments.ChariotStorage.Ready(weapon?.m_customData)}, arrows {player.GetInventory().CountItems("NyphrionArrow_CL")}");
+        Console.WriteLine($"[{Time.time:0.00}s] {step}: {health}; player {player.GetHealth():0.#} hp, {player.GetEitr():0.#} eitr, loaded {player.IsWeaponLoaded()}, round ready {AscendantEnchantments.ChariotStorage.Ready(weapon?.m_customData)}, arrows {player.GetInventory().CountItems("NyphrionArrow_CL")}, spears {((System.Collections.IList)Spears.GetValue(null)).Count}");
         foreach (string message in MessageHud.instance.m_shown) Console.WriteLine("  message: " + message);
         MessageHud.instance.m_shown.Clear();
     }

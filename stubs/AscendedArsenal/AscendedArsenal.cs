@@ -62,7 +62,7 @@ namespace AscendedArsenal
             Weapon("SeraviDeific_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(1f, .75f, .15f), new HitData.DamageTypes { m_blunt = 90f, m_spirit = 30f }, Melee(Attack.AttackType.Vertical, "mace_attack", 2.2f), Ranged("mace_secondary", seraviShot, 30f));
             Weapon("MavanharFearborn_CL", ItemDrop.ItemData.ItemType.TwoHandedWeapon, new Color(.35f, .1f, .65f), new HitData.DamageTypes { m_slash = 105f, m_lightning = 35f }, Melee(Attack.AttackType.Horizontal, "scythe_attack", 2.8f), Melee(Attack.AttackType.Area, "scythe_secondary", 3f, rulerGround));
             Weapon("ExceviorPenumbral_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(.6f, .15f, 1f), new HitData.DamageTypes { m_slash = 85f, m_poison = 20f }, Melee(Attack.AttackType.Horizontal, "sword_attack", 2.2f), Ranged("sword_secondary", exceviorShot, 30f));
-            Weapon("ZiraluxEffulgent_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(.3f, .8f, 1f), new HitData.DamageTypes { m_slash = 80f, m_lightning = 30f }, Melee(Attack.AttackType.Horizontal, "sword_attack", 2.2f), null);
+            Weapon("ZiraluxEffulgent_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(.3f, .8f, 1f), new HitData.DamageTypes { m_slash = 80f, m_lightning = 30f }, Melee(Attack.AttackType.Horizontal, "sword_attack", 2.2f), Melee(Attack.AttackType.Horizontal, "sword_secondary", 2.2f));
 
             // Staff: each shot is recharged through the reload, which drains eitr.
             var staffAttack = Ranged("staff_fireball", prisShot, 40f);
