@@ -26,6 +26,7 @@ public static class Program
     static void Sequence(string weapon)
     {
         Player player = Host.SpawnPlayer(weapon);
+        new GameObject("Watch").AddComponent<Watch>();
         Character[] others = { Host.SpawnEnemy("Greydwarf", new Vector3(0f, 0f, 1.8f)), Host.SpawnEnemy("Troll", new Vector3(1.2f, 0f, 2.6f)), Host.SpawnAlly(new Vector3(-1f, 0f, .5f)) };
         Host.Seconds(1f);
         Report("start", player, others);
@@ -49,5 +50,28 @@ public static class Program
         Console.WriteLine($"[{Time.time:0.00}s] {step}: {health}; player {player.GetHealth():0.#} hp, {player.GetEitr():0.#} eitr, loaded {player.IsWeaponLoaded()}, round ready {AscendantEnchantments.ChariotStorage.Ready(weapon?.m_customData)}, arrows {player.GetInventory().CountItems("NyphrionArrow_CL")}");
         foreach (string message in MessageHud.instance.m_shown) Console.WriteLine("  message: " + message);
         MessageHud.instance.m_shown.Clear();
+    }
+}
+
+/// <summary>Prints, in the frame they happen, what the plugin draws (script-free objects shown at the root), the sounds it
+/// starts, and changes of the local player's weapon glint and status icons.</summary>
+sealed class Watch : MonoBehaviour
+{
+    System.Collections.Generic.HashSet<int> shown = new();
+    string look = "no glint";
+    void LateUpdate()
+    {
+        var seen = new System.Collections.Generic.List<string>();
+        var now = new System.Collections.Generic.HashSet<int>();
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            if (go.activeInHierarchy && !go.transform.parent && go.GetComponentInChildren<Renderer>() && go.GetComponentsInChildren<MonoBehaviour>(true).Length == 0 && now.Add(go.GetInstanceID()) && !shown.Contains(go.GetInstanceID()))
+                seen.Add($"{go.name} at {go.transform.position}");
+        shown = now;
+        foreach (AudioSource source in Resources.FindObjectsOfTypeAll<AudioSource>()) if (source.isPlaying && source.time == 0f) seen.Add($"sound {source.clip.name}");
+        Player p = Player.m_localPlayer;
+        Color glow = p ? p.GetComponentsInChildren<MeshRenderer>().Select(r => r.sharedMaterial.GetColor("_EmissionColor")).FirstOrDefault(c => c.r + c.g + c.b > 2f) : default;
+        string look = (glow == default ? "no glint" : glow.r > glow.g ? "red glint" : "green glint") + (p ? string.Concat(p.GetSEMan().GetStatusEffects().Where(e => e.name.StartsWith("AAE_")).Select(e => ", icon " + e.name)) : "");
+        if (look != this.look) seen.Add(this.look = look);
+        if (seen.Count > 0) Console.WriteLine($"  [{Time.time:0.00}s] " + string.Join("; ", seen.GroupBy(s => s).Select(g => g.Count() > 1 ? $"{g.Key} x{g.Count()}" : g.Key)));
     }
 }

@@ -100,7 +100,7 @@ namespace AscendantEnchantments
         {
             pending.Clear();
             foreach (Voice v in voices) if (v.Go) UnityEngine.Object.Destroy(v.Go);
-            voices.Clear(); lastPlayed.Clear();
+            voices.Clear(); lastPlayed.Clear(); clips.Clear(); scanAt = 0;
         }
     }
 

@@ -58,7 +58,7 @@ namespace AscendedArsenal
             Child(blade, "tip", new Vector3(0, .7f, 0)); Child(blade, "base", new Vector3(0, -.6f, 0));
             Weapon("HastielRageborn_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(.7f, .1f, .1f), new HitData.DamageTypes { m_pierce = 95f, m_fire = 15f }, Melee(Attack.AttackType.Horizontal, "spear_poke", 2.4f), Ranged("spear_throw", spear, 35f));
             var ignavius = Weapon("IgnaviusInfernal_CL", ItemDrop.ItemData.ItemType.TwoHandedWeapon, new Color(1f, .35f, .05f), new HitData.DamageTypes { m_slash = 100f, m_fire = 50f }, Melee(Attack.AttackType.Horizontal, "battleaxe_attack", 2.5f), Ranged("battleaxe_secondary", ignaviusShot, 25f));
-            Particles(Child(ignavius, "IgnaviusFlames", new Vector3(0, .9f, 0)), new Color(1f, .4f, .05f), .6f);
+            Particles(Child(ignavius, "IgnaviusFlames", new Vector3(0, .9f, 0)), new Color(1f, .4f, .05f), .6f, "Particles/Standard Unlit");
             Weapon("SeraviDeific_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(1f, .75f, .15f), new HitData.DamageTypes { m_blunt = 90f, m_spirit = 30f }, Melee(Attack.AttackType.Vertical, "mace_attack", 2.2f), Ranged("mace_secondary", seraviShot, 30f));
             Weapon("MavanharFearborn_CL", ItemDrop.ItemData.ItemType.TwoHandedWeapon, new Color(.35f, .1f, .65f), new HitData.DamageTypes { m_slash = 105f, m_lightning = 35f }, Melee(Attack.AttackType.Horizontal, "scythe_attack", 2.8f), Melee(Attack.AttackType.Area, "scythe_secondary", 3f, rulerGround));
             Weapon("ExceviorPenumbral_CL", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Color(.6f, .15f, 1f), new HitData.DamageTypes { m_slash = 85f, m_poison = 20f }, Melee(Attack.AttackType.Horizontal, "sword_attack", 2.2f), Ranged("sword_secondary", exceviorShot, 30f));
@@ -97,16 +97,16 @@ namespace AscendedArsenal
             return go;
         }
 
-        // A particle burst tinted by its start colour and an additive particle material.
-        static void Particles(GameObject go, Color color, float lifetime)
+        // A particle burst tinted by its start colour and an additive particle material (or an emissive one that can glow).
+        static void Particles(GameObject go, Color color, float lifetime, string shader = "Legacy Shaders/Particles/Additive")
         {
             var system = go.AddComponent<ParticleSystem>();
             var main = system.main;
             main.startColor = color; main.startLifetime = lifetime; main.startSize = .3f; main.startSpeed = 2f; main.maxParticles = 48;
             var emission = system.emission;
             emission.rateOverTime = 30f;
-            var material = new Material(Shader.Find("Legacy Shaders/Particles/Additive")) { name = go.name + "_Particles" };
-            material.SetColor("_TintColor", color);
+            var material = new Material(Shader.Find(shader)) { name = go.name + "_Particles" };
+            material.SetColor(material.HasProperty("_TintColor") ? "_TintColor" : "_Color", color);
             go.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
         }
 
