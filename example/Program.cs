@@ -15,9 +15,9 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        bool dualWield = args.Contains("--dual-wield");
-        args = args.Where(a => a != "--dual-wield").ToArray();
-        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab [keepSeconds]] [--dual-wield]"); return 2; }
+        bool dualWield = args.Contains("--dual-wield"), client = args.Contains("--client");
+        args = args.Where(a => a != "--dual-wield" && a != "--client").ToArray();
+        if (args.Length < 1) { Console.Error.WriteLine("usage: Example <configFolder> [weaponPrefab [keepSeconds]] [--dual-wield] [--client]"); return 2; }
         Directory.CreateDirectory(args[0]);
         Host.Start(Path.GetFullPath(args[0]), dualWield: dualWield);
         // Optionally the world keeps running in real time first, so the config folder can be edited meanwhile.
@@ -29,8 +29,32 @@ public static class Program
         Console.WriteLine($"DualWieldCore {(dualWield ? "loaded" : "absent")}: dual-wieldable {string.Join(",", dualWieldable.DefaultIfEmpty("none"))}");
         if (args.Length > 1) Sequence(args[1]);
         foreach (ZRoutedRpc.Sent sent in ZRoutedRpc.instance.Outbox.Where(s => s.Method == "AAE_Config")) Console.WriteLine($"Sent AAE_Config to peer {sent.Target}, {sent.Payload.Length} bytes");
+        if (client) Client(Path.GetFullPath(args[0]));
         Host.Stop();
         return 0;
+    }
+
+    /// <summary>
+    /// A client of this folder's server, the two played one after the other in this process, with
+    /// the host carrying the calls between them as the network would.
+    /// </summary>
+    static void Client(string folder)
+    {
+        string own = Path.Combine(folder, "client");
+        Directory.CreateDirectory(own);
+        Host.Start(own, server: false);
+        Host.Seconds(6f);
+        ZRoutedRpc.Sent[] asks = ZRoutedRpc.instance.Outbox.Where(s => s.Method == "AAE_RequestConfig").ToArray();
+        Console.WriteLine($"Client (own Ruler chance {AscendantEnchantments.Plugin.Rule(AscendantEnchantments.Kind.Ruler).Chance}) asked server peer {asks[0].Target} {asks.Length} times");
+        Host.Start(folder);
+        ZRoutedRpc.instance.Deliver(2, "AAE_RequestConfig", new ZPackage(asks[0].Payload));
+        ZRoutedRpc.Sent answer = ZRoutedRpc.instance.Outbox.Last(s => s.Method == "AAE_Config");
+        Console.WriteLine($"Server answered peer {answer.Target}");
+        Host.Start(own, server: false);
+        ZRoutedRpc.instance.Deliver(1, "AAE_Config", new ZPackage(answer.Payload));
+        int asked = ZRoutedRpc.instance.Outbox.Count(s => s.Method == "AAE_RequestConfig");
+        Host.Seconds(6f);
+        Console.WriteLine($"Client took the server's settings (Ruler chance {AscendantEnchantments.Plugin.Rule(AscendantEnchantments.Kind.Ruler).Chance}, {AscendantEnchantments.Plugin.Definitions.Count} definitions) and asked {ZRoutedRpc.instance.Outbox.Count(s => s.Method == "AAE_RequestConfig") - asked} times since");
     }
 
     static void Sequence(string weapon)
@@ -39,6 +63,9 @@ public static class Program
         new GameObject("Watch").AddComponent<Watch>();
         Character[] others = { Host.SpawnEnemy("Greydwarf", new Vector3(0f, 0f, 1.8f)), Host.SpawnEnemy("Troll", new Vector3(1.2f, 0f, 2.6f)), Host.SpawnAlly(new Vector3(-1f, 0f, .5f)) };
         foreach (Character c in others.Append(player)) c.gameObject.AddComponent<Speeds>();
+        // The player and the ally start wounded, so healing shows.
+        player.SetHealth(60f);
+        others[2].SetHealth(120f);
         Host.Seconds(1f);
         Report("start", player, others);
         for (int i = 1; i <= 3; i++) { Host.Press(player); Host.Seconds(1.5f); Report("primary " + i, player, others); }
