@@ -19,6 +19,8 @@ public static class Host
     {
         Chainloader.Reset();
         Time.Reset();
+        // The same rolls every run, so a run can be repeated.
+        UnityEngine.Random.InitState(22);
         BepInEx.Logging.Logger.History.Clear();
         Paths.ConfigPath = configFolder;
         ZNet.Create(server, server ? 1L : 2L, server ? 0L : 1L);
