@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BaseUnityPlugin Instance { get; internal set; }
         public BepInPlugin Metadata { get; internal set; }
-        public override string ToString() => Metadata == null ? "?" : $"{Metadata.Name} {Metadata.Version}";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -61,12 +60,9 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

@@ -22,9 +22,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel Level { get; }
-        public VersionStrictness Strictness { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { Level = level; Strictness = strictness; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }
 
@@ -43,9 +41,6 @@ namespace Jotunn.Entities
             foreach (var entry in texts)
                 if (entry.Value != null) table[Key(entry.Key)] = entry.Value;
         }
-
-        /// <summary>The text for "$key" or "key" in that language, or the word unchanged when none is known.</summary>
-        public string TryTranslate(string word, string language) => TryGet(word, language, out string text) ? text : word;
 
         internal bool TryGet(string word, string language, out string text)
         {

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         AudioClip() { }
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -16,7 +15,7 @@ namespace UnityEngine
             if (channels <= 0) throw new ArgumentException("Number of channels in the clip must be greater than zero.");
             if (frequency <= 0) throw new ArgumentException("Clip frequency must be greater than zero.");
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0.");
-            var clip = new AudioClip { samples = lengthSamples, channels = channels, frequency = frequency };
+            var clip = new AudioClip { samples = lengthSamples, frequency = frequency };
             clip.SetName(name);
             return clip;
         }
@@ -31,7 +30,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -54,7 +52,6 @@ namespace UnityEngine
             m_Playing = true;
             m_PlayStart = Time.timeAsDouble;
         }
-        public void Stop() { m_Playing = false; }
         internal override void OnActivated() { if (m_Enabled && playOnAwake && clip) Play(); }
         internal override void OnDeactivated() { m_Playing = false; }
         internal override void OnEnabledChanged() { if (m_Enabled) OnActivated(); else OnDeactivated(); }

@@ -67,7 +67,6 @@ namespace UnityEngine
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not allowed."); return; }
             DestroyNow(obj);
         }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         internal static void DestroyNow(Object obj)
@@ -123,7 +122,6 @@ namespace UnityEngine
             CheckOriginal(original);
             return (T)Clone(original, parent, false, true, position, rotation);
         }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             CheckOriginal(original);
@@ -224,26 +222,10 @@ namespace UnityEngine
         }
 
         // ---- queries ----
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in s_Live.Values) if (o is T t && IsActiveObject(o)) return t;
-            return null;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var list = new List<T>();
             foreach (var o in s_Live.Values) if (o is T t && IsActiveObject(o)) list.Add(t);
-            return list.ToArray();
-        }
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (var o in s_Live.Values) if (type.IsInstanceOfType(o) && IsActiveObject(o)) return o;
-            return null;
-        }
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            var list = new List<Object>();
-            foreach (var o in s_Live.Values) if (type.IsInstanceOfType(o) && IsActiveObject(o)) list.Add(o);
             return list.ToArray();
         }
         static bool IsActiveObject(Object o) => o is GameObject go ? go.activeInHierarchy : o is Component c ? c.m_GameObject != null && c.m_GameObject.activeInHierarchy : true;
@@ -270,7 +252,6 @@ namespace UnityEngine
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
         readonly Transform m_Transform;
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -279,12 +260,7 @@ namespace UnityEngine
             m_Transform = new Transform { m_GameObject = this };
             m_Components.Add(m_Transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -347,40 +323,17 @@ namespace UnityEngine
             foreach (var c in m_Components) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in m_Components) if (c is T t) list.Add(t);
-            return list.ToArray();
-        }
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_Components) if (type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
-        }
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             Collect(list, includeInactive, true);
             return list.Count > 0 ? list[0] : default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (var c in GetComponentsInChildren<Component>(includeInactive)) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             Collect(list, includeInactive, false);
             return list.ToArray();
-        }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            result.Clear();
-            Collect(result, includeInactive, false);
         }
         void Collect<T>(List<T> list, bool includeInactive, bool firstOnly)
         {
@@ -404,16 +357,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                foreach (var c in t.m_GameObject.m_Components) if (c is T r) list.Add(r);
-            }
-            return list.ToArray();
-        }
         public static GameObject Find(string name)
         {
             foreach (var o in s_Live.Values) if (o is GameObject go && go.activeInHierarchy && go.GetName() == name) return go;
@@ -423,7 +366,7 @@ namespace UnityEngine
         // ---- clone / destroy ----
         internal static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(src.GetName()) { m_ActiveSelf = src.m_ActiveSelf, layer = src.layer };
+            var copy = new GameObject(src.GetName()) { m_ActiveSelf = src.m_ActiveSelf };
             map[src] = copy;
             map[src.m_Transform] = copy.m_Transform;
             copy.m_Transform.m_LocalPosition = src.m_Transform.m_LocalPosition;
@@ -496,17 +439,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_GameObject != null ? m_GameObject.GetComponent<T>() : default;
-        public Component GetComponent(Type type) => m_GameObject?.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() => m_GameObject != null ? m_GameObject.GetComponents<T>() : new T[0];
-        public Component[] GetComponents(Type type) => m_GameObject != null ? m_GameObject.GetComponents(type) : new Component[0];
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject != null ? m_GameObject.GetComponentInChildren<T>(includeInactive) : default;
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject?.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject != null ? m_GameObject.GetComponentsInChildren<T>(includeInactive) : new T[0];
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject?.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>() => m_GameObject != null ? m_GameObject.GetComponentInParent<T>() : default;
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentInParent<T>(includeInactive) : default;
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject != null ? m_GameObject.GetComponentsInParent<T>(includeInactive) : new T[0];
     }
 
     public class Behaviour : Component
@@ -617,32 +552,12 @@ namespace UnityEngine
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-    }
-
     public static class Debug
     {
-        static void Write(LogType type, string text, string stack)
-        {
-            Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
-            Application.Raise(text, stack ?? "", type);
-        }
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", null);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", null);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", null);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception)
-        {
-            Console.WriteLine("Exception: " + exception);
-            Application.Raise(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        }
+        static void Write(LogType type, string text) => Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
+        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
+        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
+        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 }

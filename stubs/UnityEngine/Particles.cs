@@ -6,9 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
 
     public sealed class ParticleSystem : Component
     {
@@ -22,13 +19,11 @@ namespace UnityEngine
         internal int m_MaxParticles = 1000;
         internal MinMaxCurve m_StartLifetime = new MinMaxCurve(5f), m_StartSize = new MinMaxCurve(1f), m_StartSpeed = new MinMaxCurve(5f);
         internal MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
-        internal ParticleSystemSimulationSpace m_SimulationSpace;
         internal bool m_EmissionEnabled = true;
         internal MinMaxCurve m_RateOverTime = new MinMaxCurve(10f);
         internal bool m_ShapeEnabled = true;
         internal ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         internal Vector3 m_ShapeScale = Vector3.one;
-        internal float m_ShapeRadius = 1f;
         internal bool m_ColorOverLifetimeEnabled;
 
         // simulation state: remaining life of each particle
@@ -41,11 +36,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && (m_Loop || m_Elapsed < m_Duration);
-        public bool isStopped => !m_Playing && m_Particles.Count == 0;
-        public int particleCount => m_Particles.Count;
-
         IEnumerable<ParticleSystem> Targets(bool withChildren) =>
             withChildren && m_GameObject != null ? (IEnumerable<ParticleSystem>)m_GameObject.GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
@@ -57,9 +47,6 @@ namespace UnityEngine
             m_Elapsed = 0f;
             m_EmitCarry = 0f;
         }
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren) { foreach (var ps in Targets(withChildren)) ps.m_Playing = false; }
-        public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var ps in Targets(withChildren)) ps.m_Particles.Clear(); }
         public void Emit(int count)
         {
@@ -109,7 +96,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem m_ParticleSystem;
             internal MainModule(ParticleSystem ps) { m_ParticleSystem = ps; }
-            public float duration { get => m_ParticleSystem.m_Duration; set => m_ParticleSystem.m_Duration = Math.Max(0.05f, value); }
             public bool loop { get => m_ParticleSystem.m_Loop; set => m_ParticleSystem.m_Loop = value; }
             public bool playOnAwake { get => m_ParticleSystem.m_PlayOnAwake; set => m_ParticleSystem.m_PlayOnAwake = value; }
             public int maxParticles { get => m_ParticleSystem.m_MaxParticles; set => m_ParticleSystem.m_MaxParticles = Math.Max(0, value); }
@@ -117,7 +103,6 @@ namespace UnityEngine
             public MinMaxCurve startSize { get => m_ParticleSystem.m_StartSize; set => m_ParticleSystem.m_StartSize = value; }
             public MinMaxCurve startSpeed { get => m_ParticleSystem.m_StartSpeed; set => m_ParticleSystem.m_StartSpeed = value; }
             public MinMaxGradient startColor { get => m_ParticleSystem.m_StartColor; set => m_ParticleSystem.m_StartColor = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => m_ParticleSystem.m_SimulationSpace; set => m_ParticleSystem.m_SimulationSpace = value; }
         }
         public struct EmissionModule
         {
@@ -133,7 +118,6 @@ namespace UnityEngine
             public bool enabled { get => m_ParticleSystem.m_ShapeEnabled; set => m_ParticleSystem.m_ShapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => m_ParticleSystem.m_ShapeType; set => m_ParticleSystem.m_ShapeType = value; }
             public Vector3 scale { get => m_ParticleSystem.m_ShapeScale; set => m_ParticleSystem.m_ShapeScale = value; }
-            public float radius { get => m_ParticleSystem.m_ShapeRadius; set => m_ParticleSystem.m_ShapeRadius = value; }
         }
         public struct ColorOverLifetimeModule
         {
@@ -144,23 +128,17 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
-            public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; this.constant = constant; constantMin = 0f; constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constant = max; constantMin = min; constantMax = max; }
+            public MinMaxCurve(float constant) { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            internal float Sample() => mode == ParticleSystemCurveMode.TwoConstants ? Random.Range(constantMin, constantMax) : constant;
+            internal float Sample() => constant;
         }
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = Color.clear; colorMax = Color.clear; }
-            public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; color = max; colorMin = min; colorMax = max; }
+            public MinMaxGradient(Color color) { this.color = color; colorMin = Color.clear; colorMax = Color.clear; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
     }

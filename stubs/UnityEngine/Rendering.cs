@@ -100,19 +100,15 @@ namespace UnityEngine
             m_RenderQueue = s.m_RenderQueue;
         }
         internal override void OnCloned(Object original, Dictionary<Object, Object> map) => CopyFrom((Material)original);
-        public void CopyPropertiesFromMaterial(Material mat) => CopyFrom(mat);
 
         public Shader shader { get => m_Shader; set { if (!ReferenceEquals(value, null)) m_Shader = value; } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         public int renderQueue
         {
             get => m_RenderQueue >= 0 ? m_RenderQueue : m_Shader != null ? m_Shader.renderQueue : 2000;
             set => m_RenderQueue = value;
         }
-        public string[] shaderKeywords { get { var a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; } set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
 
         public bool HasProperty(string name) =>
             name != null && (m_Shader != null && m_Shader.Declares(name) || m_Colors.ContainsKey(name) || m_Floats.ContainsKey(name) || m_Textures.ContainsKey(name));
@@ -120,41 +116,27 @@ namespace UnityEngine
 
         public Color GetColor(string name) => m_Colors.TryGetValue(name, out var c) ? c : Default<Color>(name);
         public void SetColor(string name, Color value) => m_Colors[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out var f) ? f : Default<float>(name);
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetInt(string name, int value) => m_Floats[name] = value;
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public void SetInteger(string name, int value) => m_Floats[name] = value;
         public Texture GetTexture(string name) => m_Textures.TryGetValue(name, out var t) ? t : null;
         public void SetTexture(string name, Texture value) => m_Textures[name] = value;
-        public Vector2 GetTextureScale(string name) => m_Scales.TryGetValue(name, out var v) ? v : Vector2.one;
         public void SetTextureScale(string name, Vector2 value) { EnsureTexture(name); m_Scales[name] = value; }
-        public Vector2 GetTextureOffset(string name) => m_Offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
         public void SetTextureOffset(string name, Vector2 value) { EnsureTexture(name); m_Offsets[name] = value; }
         void EnsureTexture(string name) { if (!m_Textures.ContainsKey(name)) m_Textures[name] = null; }
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) m_Tags.Remove(tag); else m_Tags[tag] = val;
         }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
 
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture : Object
     {
-        internal int m_Width, m_Height;
-        public int width => m_Width;
-        public int height => m_Height;
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -164,12 +146,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width < 0 || height < 0) throw new ArgumentException("Texture dimensions must be non-negative.");
-            m_Width = width;
-            m_Height = height;
-            format = textureFormat;
             m_Pixels = new Color[width * height];
         }
-        public TextureFormat format { get; }
         internal override void OnCloned(Object original, Dictionary<Object, Object> map) { m_Pixels = (Color[])m_Pixels.Clone(); }
         public void SetPixels(Color[] colors)
         {
@@ -177,35 +155,10 @@ namespace UnityEngine
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
             Array.Copy(colors, m_Pixels, colors.Length);
         }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color;
-        }
-        public Color GetPixel(int x, int y)
-        {
-            if (width == 0 || height == 0) return Color.clear;
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            return m_Pixels[y * width + x];
-        }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
     }
 
-    public struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    }
-
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
-    }
+    public class Sprite : Object { }
 
     public class Mesh : Object
     {
@@ -215,31 +168,15 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Owned;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-        // Reading mesh gives this filter its own copy, as Unity does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh && !m_Owned) { m_Mesh = Instantiate(m_Mesh); m_Owned = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = false; }
-        }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public class Renderer : Component
     {
-        bool m_Enabled = true;
         Material[] m_Materials = new Material[0];
         bool m_Instanced;
-        Bounds? m_Bounds;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -281,32 +218,11 @@ namespace UnityEngine
             set { sharedMaterials = value; m_Instanced = true; }
         }
         internal override void OnCloned(Object original, Dictionary<Object, Object> map) { m_Materials = (Material[])m_Materials.Clone(); }
-
-        protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
-        // World-space box around the mesh (or a point at the position when there is none).
-        public Bounds bounds
-        {
-            get
-            {
-                if (m_Bounds.HasValue) return m_Bounds.Value;
-                Transform t = transform;
-                if (t == null) return default;
-                Mesh mesh = BoundsMesh;
-                return mesh ? t.WorldBounds(mesh.bounds) : new Bounds(t.position, Vector3.zero);
-            }
-            set => m_Bounds = value;
-        }
     }
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        protected override Mesh BoundsMesh => sharedMesh;
-    }
+    public class SkinnedMeshRenderer : Renderer { }
 
     public class ParticleSystemRenderer : Renderer { }
 
@@ -324,9 +240,7 @@ namespace UnityEngine
             m_Positions[index] = position;
         }
         public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero;
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier
@@ -342,23 +256,13 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         Dictionary<string, bool> m_Bools = new Dictionary<string, bool>();
-        Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-        Dictionary<string, int> m_Ints = new Dictionary<string, int>();
         HashSet<string> m_Triggers = new HashSet<string>();
         public float speed { get; set; } = 1f;
         public void SetBool(string name, bool value) => m_Bools[name] = value;
-        public bool GetBool(string name) => m_Bools.TryGetValue(name, out var v) && v;
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => m_Ints[name] = value;
-        public int GetInteger(string name) => m_Ints.TryGetValue(name, out var v) ? v : 0;
         public void SetTrigger(string name) => m_Triggers.Add(name);
-        public void ResetTrigger(string name) => m_Triggers.Remove(name);
         internal override void OnCloned(Object original, Dictionary<Object, Object> map)
         {
             m_Bools = new Dictionary<string, bool>(m_Bools);
-            m_Floats = new Dictionary<string, float>(m_Floats);
-            m_Ints = new Dictionary<string, int>(m_Ints);
             m_Triggers = new HashSet<string>(m_Triggers);
         }
     }

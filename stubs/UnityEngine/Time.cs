@@ -1,22 +1,17 @@
 // Stand-in for the Unity engine (UnityEngine.CoreModule): Time, plus the host's frame loop
 // (Time.Step) and world reset (Time.Reset), which are this stand-in's own additions.
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Time
     {
         static double s_Time;
-        static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         public static float time => (float)s_Time;
         public static double timeAsDouble => s_Time;
         public static float deltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedTime => (float)s_Time;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
 
         // One frame: FixedUpdate, Update, LateUpdate on every runnable MonoBehaviour (creation order,
         // Start first), particle simulation, then due destroys.

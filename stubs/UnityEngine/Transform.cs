@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -35,14 +34,12 @@ namespace UnityEngine
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return m_Parent != null ? m_Parent.TransformPoint(v) : v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 v = m_Parent != null ? m_Parent.InverseTransformPoint(p) : p;
@@ -50,27 +47,8 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 r = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
-            return m_Parent != null ? m_Parent.TransformVector(r) : r;
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            Vector3 r = m_Parent != null ? m_Parent.InverseTransformVector(v) : v;
-            return DivideScale(Quaternion.Inverse(m_LocalRotation) * r, m_LocalScale);
-        }
         static Vector3 DivideScale(Vector3 v, Vector3 s) =>
             new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) { if (target) LookAt(target.position, Vector3.up); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public void SetParent(Transform parent, bool worldPositionStays = true)
@@ -96,26 +74,6 @@ namespace UnityEngine
             m_Parent?.m_Children.Remove(this);
             m_Parent = parent;
             parent?.m_Children.Add(this);
-        }
-        // World-space box around a box given in this transform's local space.
-        internal Bounds WorldBounds(Bounds local)
-        {
-            Bounds world = default;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 p = TransformPoint(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-                if (i == 0) world = new Bounds(p, Vector3.zero); else world.Encapsulate(p);
-            }
-            return world;
-        }
-        public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-        public int childCount => m_Children.Count;
-        public Transform GetChild(int index) => m_Children[index];
-        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.m_Parent) if (t == parent) return true;
-            return false;
         }
         public Transform Find(string n)
         {

@@ -92,9 +92,6 @@ public class Character : MonoBehaviour
 
     protected virtual void UpdateAttack(float dt) { }
 
-    // HOST (and AI): the direction to move in, and whether to run.
-    public void SetMoveDir(Vector3 dir, bool run = false) { m_moveDir = dir; m_run = run; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetJogSpeedFactor() => 1f;
 

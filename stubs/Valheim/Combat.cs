@@ -167,7 +167,7 @@ public class Projectile : MonoBehaviour
     private Character m_owner;
     private Vector3 m_vel;
     private HitData m_originalHitData;
-    private ItemDrop.ItemData m_weapon, m_ammo;
+    private ItemDrop.ItemData m_ammo;
     private ZNetView m_nview;
     private float m_age;
     private bool m_launched, m_didHit;
@@ -179,7 +179,6 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_weapon = item;
         m_ammo = ammo;
         m_originalHitData = hitData;
         if (m_originalHitData == null)

@@ -73,11 +73,8 @@ public class ZDO
     public ZDOID m_uid;
     private long m_owner;
     private readonly Dictionary<string, long> m_longs = new Dictionary<string, long>();
-    private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
     private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
-    private readonly Dictionary<string, Vector3> m_vecs = new Dictionary<string, Vector3>();
 
     internal ZDO(ZDOID uid, long owner) { m_uid = uid; m_owner = owner; }
 
@@ -86,17 +83,11 @@ public class ZDO
     public bool IsOwner() => m_owner == ZNet.LocalUID;
 
     public void Set(string name, long value) => m_longs[name] = value;
-    public void Set(string name, int value) => m_ints[name] = value;
     public void Set(string name, float value) => m_floats[name] = value;
     public void Set(string name, bool value) => m_bools[name] = value;
-    public void Set(string name, string value) => m_strings[name] = value;
-    public void Set(string name, Vector3 value) => m_vecs[name] = value;
     public long GetLong(string name, long defaultValue = 0) => m_longs.TryGetValue(name, out var v) ? v : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => m_ints.TryGetValue(name, out var v) ? v : defaultValue;
     public float GetFloat(string name, float defaultValue = 0) => m_floats.TryGetValue(name, out var v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => m_bools.TryGetValue(name, out var v) ? v : defaultValue;
-    public string GetString(string name, string defaultValue = "") => m_strings.TryGetValue(name, out var v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => m_vecs.TryGetValue(name, out var v) ? v : defaultValue;
 }
 
 public class ZNet : MonoBehaviour
@@ -128,7 +119,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public long GetUID() => m_uid;
     public double GetTimeSeconds() => Time.timeAsDouble + m_timeOffset;
 }
 
@@ -143,7 +133,7 @@ public class ZRoutedRpc
     private readonly bool m_server;
     private readonly Dictionary<string, Method> m_functions = new Dictionary<string, Method>();
 
-    public class Sent { public long Target; public ZDOID TargetZDO; public string Method; public byte[] Payload; }
+    public class Sent { public long Target; public string Method; public byte[] Payload; }
 
     internal ZRoutedRpc(bool server, long id, long serverPeer) { m_server = server; m_id = id; m_serverPeerID = server ? id : serverPeer; }
 
@@ -160,7 +150,7 @@ public class ZRoutedRpc
     {
         byte[] payload = Method.Pack(parameters);
         if (targetPeerID != m_id)
-            Outbox.Add(new Sent { Target = targetPeerID, TargetZDO = targetZDO, Method = methodName, Payload = payload });
+            Outbox.Add(new Sent { Target = targetPeerID, Method = methodName, Payload = payload });
         if (targetPeerID == Everybody || targetPeerID == m_id)
             Deliver(m_id, targetZDO, methodName, new ZPackage(payload));
     }
@@ -272,17 +262,11 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = ZRoutedRpc.Method.Of(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = ZRoutedRpc.Method.Of(f);
 
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (m_zdo != null) ZRoutedRpc.instance?.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(long target, string method, params object[] parameters)
-    {
-        if (m_zdo != null) ZRoutedRpc.instance?.InvokeRoutedRPC(target, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(long sender, string method, ZPackage payload)
@@ -313,13 +297,5 @@ public class ZNetScene : MonoBehaviour
         return ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
     }
 
-    public GameObject GetPrefab(int hash)
-    {
-        foreach (var p in m_prefabs) if (p && p.name.GetStableHashCode() == hash) return p;
-        return ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
-    }
-
     public GameObject FindInstance(ZDOID id) { var v = FindView(id); return v ? v.gameObject : null; }
-
-    public void Destroy(GameObject go) { if (go) UnityEngine.Object.Destroy(go); }
 }

@@ -16,7 +16,6 @@ public class ObjectDB : MonoBehaviour
     private void OnDestroy() { if (ReferenceEquals(instance, this)) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && i.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s && s.NameHash() == nameHash);
 }
 
@@ -68,22 +67,19 @@ public class StatusEffect : ScriptableObject
     public float m_ttl;          // 0: lasts until removed
     public Sprite m_icon;
     public float m_time;
-    public Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
     public StatusEffect Clone() => Instantiate(this);
     public bool IsDone() => m_ttl > 0f && m_time >= m_ttl;
     public void UpdateStatusEffect(float dt) => m_time += dt;
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
 }
 
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public SEMan(Character character, ZNetView nview) { m_character = character; }
+    public SEMan(Character character, ZNetView nview) { }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -96,7 +92,6 @@ public class SEMan
         }
         var clone = statusEffect.Clone();
         clone.name = statusEffect.name;
-        clone.m_character = m_character;
         clone.ResetTime();
         m_statusEffects.Add(clone);
         return clone;
@@ -159,21 +154,15 @@ public class EffectList
     }
 }
 
-// Keeps the animation parameters (what the game syncs to other peers) and passes them to the Animator.
+// Passes the animation parameters (what the game syncs to other peers) to the Animator.
 public class ZSyncAnimation : MonoBehaviour
 {
-    private Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    private Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private Animator m_animator;
-
-    private void Awake() { m_bools = new Dictionary<string, bool>(); m_floats = new Dictionary<string, float>(); }
 
     private Animator Anim => m_animator ? m_animator : (m_animator = GetComponentInChildren<Animator>());
 
-    public void SetBool(string name, bool value) { m_bools[name] = value; if (Anim) Anim.SetBool(name, value); }
-    public bool GetBool(string name) => m_bools.TryGetValue(name, out var v) && v;
+    public void SetBool(string name, bool value) { if (Anim) Anim.SetBool(name, value); }
     public void SetTrigger(string name) { if (Anim) Anim.SetTrigger(name); }
-    public void SetFloat(string name, float value) { m_floats[name] = value; if (Anim) Anim.SetFloat(name, value); }
 }
 
 public class HitData
@@ -227,12 +216,6 @@ public class HitData
     public ZDOID m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
-
-    public Character GetAttacker()
-    {
-        var go = ZNetScene.instance ? ZNetScene.instance.FindInstance(m_attacker) : null;
-        return go ? go.GetComponent<Character>() : null;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public HitData Clone() => (HitData)MemberwiseClone();
