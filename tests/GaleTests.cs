@@ -90,13 +90,16 @@ public class GaleTests : World
     }
 
     [Fact]
-    public void AnotherWeaponsAmmoIsTakenDuringTheStorm()
+    public void AnotherPlayersArrowsAreTakenDuringTheStorm()
     {
         Begin();
-        var crossbow = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("RavalonAnnihilating_CL"), 1);
-        player.EquipItem(crossbow);
-        Host.Seconds(3.5f); Host.Press(player); Host.Seconds(1f);
-        Assert.Equal(19, player.GetInventory().CountItems("RavalonGunboltT3_CL"));
+        Player other = Player.Spawn(new Vector3(2f, 0f, 0f), local: false);
+        other.EquipItem(other.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Bow), 1));
+        other.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Arrow), 10);
+        other.SetControls(false, true, false, false); Host.Seconds(1f); other.SetControls(false, false, false, false); Host.Seconds(.5f);
+        Assert.True(Runtime.StormActive);
+        Assert.Equal(9, other.GetInventory().CountItems(Arrow));
+        Assert.Equal(50, Arrows);
     }
 
     [Fact]
