@@ -112,7 +112,7 @@ public static class Program
 /// starts, and changes of the local player's weapon glint and status icons.</summary>
 sealed class Watch : MonoBehaviour
 {
-    System.Collections.Generic.HashSet<int> shown = new();
+    System.Collections.Generic.HashSet<int> shown = new(), fired = new();
     string look = "no glint";
     void LateUpdate()
     {
@@ -122,6 +122,7 @@ sealed class Watch : MonoBehaviour
             if (go.activeInHierarchy && !go.transform.parent && go.GetComponentInChildren<Renderer>() && go.GetComponentsInChildren<MonoBehaviour>(true).Length == 0 && now.Add(go.GetInstanceID()) && !shown.Contains(go.GetInstanceID()))
                 seen.Add($"{go.name} at {go.transform.position}");
         shown = now;
+        foreach (Projectile shot in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (fired.Add(shot.GetInstanceID())) seen.Add($"{shot.name} fired");
         foreach (AudioSource source in Resources.FindObjectsOfTypeAll<AudioSource>()) if (source.isPlaying && source.time == 0f) seen.Add($"sound {source.clip.name}");
         Player p = Player.m_localPlayer;
         Color glow = p ? p.GetComponentsInChildren<MeshRenderer>().Select(r => r.sharedMaterial.GetColor("_EmissionColor")).FirstOrDefault(c => c.r + c.g + c.b > 2f) : default;
