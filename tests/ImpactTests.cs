@@ -15,13 +15,20 @@ public class ImpactTests : World
     static List<Player.MinorActionData> Queue(Player p) => (List<Player.MinorActionData>)AccessTools.Field(typeof(Player), "m_actionQueue").GetValue(p);
     static bool Credit => ((ReloadCredit)AccessTools.Field(typeof(ImpactReload), "credit").GetValue(null)).Ready;
 
+    // The staff in hand, eitr without regeneration.
+    Player Staffed()
+    {
+        Start();
+        Player p = Host.SpawnPlayer(Staff);
+        p.m_eitrRegen = 0;
+        return p;
+    }
+
     // The staff loaded (its first recharge paid), eitr without regeneration, an enemy ahead.
     Player Loaded(float chance, System.Action<Rule> edit = null, float enemyAt = 3f)
     {
         Settings(s => { s.Effects[Kind.Impact].Chance = chance; edit?.Invoke(s.Effects[Kind.Impact]); });
-        Start();
-        Player p = Host.SpawnPlayer(Staff);
-        p.m_eitrRegen = 0;
+        Player p = Staffed();
         Host.SpawnEnemy("Greydwarf", new Vector3(0f, 0f, enemyAt));
         Host.Seconds(3f);
         return p;
@@ -85,9 +92,7 @@ public class ImpactTests : World
     [Fact]
     public void RechargeCostsAFlat30OnceNeedsThemAndSprintingCancelsIt()
     {
-        Start();
-        Player p = Host.SpawnPlayer(Staff);
-        p.m_eitrRegen = 0;
+        Player p = Staffed();
         Host.Run(1);
         Assert.Equal(70f, p.GetEitr());
         Host.Seconds(2.1f);
@@ -130,9 +135,7 @@ public class ImpactTests : World
     [Fact]
     public void PaidRechargeIsNotChargedAgainAndOtherReloadsAndEitrUsesAreUntouched()
     {
-        Start();
-        Player p = Host.SpawnPlayer(Staff);
-        p.m_eitrRegen = 0;
+        Player p = Staffed();
         Host.Run(1);
         p.UseEitr(65f);
         Assert.Equal(5f, p.GetEitr());
