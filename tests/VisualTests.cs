@@ -76,6 +76,8 @@ public class VisualTests : World
         Host.Run(3); Assert.Equal((1, 0), (Shown("AAE_BlackSpearSmoke").Length, Shown(Spear).Length));
         Host.Seconds(1.5f); GameObject spear = Shown(Spear).Single();
         Assert.True(Vector3.Distance(spear.transform.position, Visuals.HoverPoint(owner, 7)) < .05f);
+        Motion(owner, 7, Spear, spear.transform.position, troll, 10, 0); owner.transform.position += Vector3.right;
+        Host.Seconds(1.5f); Assert.True(Vector3.Distance(spear.transform.position, Visuals.HoverPoint(owner, 7)) < .05f);
         Motion(owner, 7, Spear, spear.transform.position, troll, 10, 30);
         Vector3 last = default, goal = V(-4, 0, 8);
         for (int i = 0; i < 50 && spear; i++) { last = spear.transform.position; Host.Run(1); }
