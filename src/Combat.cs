@@ -1,10 +1,10 @@
 namespace AscendantEnchantments; using EpicLoot.src.Magic.MagicItemEffects.Helpers; using HarmonyLib; using Jotunn.Utils; using System; using System.Collections.Generic; using System.Reflection; using UnityEngine;
 internal sealed class SourceWeaponScope:IDisposable{ private static readonly MethodInfo setter=AccessTools.PropertySetter(typeof(HitSource),"FiringWeapon"); private readonly ItemDrop.ItemData previous; private readonly bool entered; internal SourceWeaponScope(Stamp stamp){ try{
- if(stamp==null)return; ItemDrop.ItemData haft=stamp.SourceWeapon; if(haft==null){SourceWeapons.Restore(stamp);haft=stamp.SourceWeapon;}
+ if(stamp==null)return; ItemDrop.ItemData weapon=stamp.SourceWeapon; if(weapon==null){SourceWeapons.Restore(stamp);weapon=stamp.SourceWeapon;}
  // Fallback: the local player's current weapon is used only when its drop prefab name equals the
  // stamped weapon name.
- if(haft==null&&(bool)Player.m_localPlayer){ItemDrop.ItemData current=Player.m_localPlayer.GetCurrentWeapon();if(current?.m_dropPrefab&&current.m_dropPrefab.name==stamp.Weapon)haft=current;}
- if(haft==null||setter==null)return;previous=HitSource.FiringWeapon;setter.Invoke(null,new object[]{haft});entered=true; }catch(Exception ex){CombatFault.Report("Source weapon attribution",ex);} }
+ if(weapon==null&&(bool)Player.m_localPlayer){ItemDrop.ItemData current=Player.m_localPlayer.GetCurrentWeapon();if(current?.m_dropPrefab&&current.m_dropPrefab.name==stamp.Weapon)weapon=current;}
+ if(weapon==null||setter==null)return;previous=HitSource.FiringWeapon;setter.Invoke(null,new object[]{weapon});entered=true; }catch(Exception ex){CombatFault.Report("Source weapon attribution",ex);} }
  /// <summary>
  /// Restores the previous firing weapon only if the constructor set one.
  /// </summary>

@@ -38,8 +38,8 @@ internal static class LavaSafety
         {
             return true;
         }
-        Character hp = HitTarget.Resolve(collider);
-        if (!hp || !hp.IsPlayer())
+        Character character = HitTarget.Resolve(collider);
+        if (!character || !character.IsPlayer())
         {
             return true;
         }

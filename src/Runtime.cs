@@ -750,7 +750,7 @@ internal static class Runtime
 			// starts 23 up and 12 out, rotated a further 120°.
 			Later(.15f + i*.15f, () =>
 			{
-				var h = new Missile {
+				var missile = new Missile {
 					Id = Net.NextTicket(), Stamp = s.Copy(), Target = target, Goal = point,
 					Mult = r.SecondaryMultiplier, Visual = "AAE_AnnihilationRound",
 					Position = point + Vector3.up * (20 + index * 3)
@@ -758,8 +758,8 @@ internal static class Runtime
 						* Vector3.forward * (10 + index * 2),
 					End = Plugin.Now + 5
 				};
-				missiles.Add(h);
-				Net.Motion(h.Id, h.Visual, h.Position, Plugin.Enemy(target, Player.m_localPlayer) ? target : null, 5, 35, false, point);
+				missiles.Add(missile);
+				Net.Motion(missile.Id, missile.Visual, missile.Position, Plugin.Enemy(target, Player.m_localPlayer) ? target : null, 5, 35, false, point);
 			});
 		}
 	}
