@@ -125,9 +125,9 @@ internal static class Net
         if (router == null) return; var p=new ZPackage(); p.Write(cue); p.Write(point); router.InvokeRoutedRPC(ZRoutedRpc.Everybody,"AAE_Sound",p);
     }
     internal static void Visual(string prefab, Vector3 point, Color? tint = null, float duration = 1f, float scale = 1f, ZDOID follow = default) {
-        Color color = tint ?? Color.white; float life = duration, size = scale;
+        Color color = tint ?? Color.white;
         if (router == null) return; var p=new ZPackage();
-        p.Write(prefab); p.Write(point); p.Write(color.r);p.Write(color.g);p.Write(color.b);p.Write(color.a); p.Write(life); p.Write(size); p.Write(follow);
+        p.Write(prefab); p.Write(point); p.Write(color.r);p.Write(color.g);p.Write(color.b);p.Write(color.a); p.Write(duration); p.Write(scale); p.Write(follow);
         router.InvokeRoutedRPC(ZRoutedRpc.Everybody,"AAE_Visual",p);
     }
     internal static void Motion(long id, string visual, Vector3 pos, Character target, float duration, float speed, bool orbit, Vector3? destination = null) {

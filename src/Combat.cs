@@ -3,7 +3,7 @@ internal sealed class SourceWeaponScope:IDisposable{ private static readonly Met
  if(stamp==null)return; ItemDrop.ItemData weapon=stamp.SourceWeapon; if(weapon==null){SourceWeapons.Restore(stamp);weapon=stamp.SourceWeapon;}
  // Fallback: the local player's current weapon is used only when its drop prefab name equals the
  // stamped weapon name.
- if(weapon==null&&(bool)Player.m_localPlayer){ItemDrop.ItemData current=Player.m_localPlayer.GetCurrentWeapon();if(current?.m_dropPrefab&&current.m_dropPrefab.name==stamp.Weapon)weapon=current;}
+ if(weapon==null&&Player.m_localPlayer){ItemDrop.ItemData current=Player.m_localPlayer.GetCurrentWeapon();if(current?.m_dropPrefab&&current.m_dropPrefab.name==stamp.Weapon)weapon=current;}
  if(weapon==null||setter==null)return;previous=HitSource.FiringWeapon;setter.Invoke(null,new object[]{weapon});entered=true; }catch(Exception ex){CombatFault.Report("Source weapon attribution",ex);} }
  /// <summary>
  /// Restores the previous firing weapon only if the constructor set one.

@@ -13,7 +13,7 @@ internal static class EffectPalette
     /// later is not sampled again.
     /// </summary>
     static Color? seravi,excevior,quel;
-    internal static Color Quel=>quel??=Sample("AAE_QuelImpact",new Color(.40f,.90f,1f));
+    internal static Color Quel=>quel??=Sample(Visuals.QuelImpact,new Color(.40f,.90f,1f));
     internal static Color Seravi=>seravi??=Sample("Seravi_DeificStrike1",new Color(1f,.75f,.15f));
     internal static Color Excevior=>excevior??=Sample("Excevior_SpecialStrike",new Color(.60f,.15f,1f));
     /// <summary>
@@ -83,7 +83,7 @@ internal static class SlashFeedback
     static readonly List<Sequence> sequences=new();
     static GameObject staging;
     static double retry;
-    static bool Forbidden(Component c)=>(bool)c&&(c is MonoBehaviour||c.GetType().Name.Contains("Collider")||c.GetType().Name=="Rigidbody"||c.GetType().Name=="AudioSource"||c.GetType().Name=="Light");
+    static bool Forbidden(Component c)=>c&&(c is MonoBehaviour||c.GetType().Name.Contains("Collider")||c.GetType().Name=="Rigidbody"||c.GetType().Name=="AudioSource"||c.GetType().Name=="Light");
     /// <summary>
     /// Ignored beyond 65 units from the local player or once 16 sequences are pending. A near-zero
     /// direction becomes forward so LookRotation gets a valid vector.
@@ -104,7 +104,7 @@ internal static class SlashFeedback
         var slot=new Slot{Go=go,Frame=Time.frameCount};slots.Add(slot);
         foreach(var c in go.GetComponentsInChildren<Component>(true))
             if(Forbidden(c)){if(c is Behaviour behaviour)behaviour.enabled=false;UnityEngine.Object.Destroy(c);}
-        slot.Particles=go.GetComponentsInChildren<Component>(true).Where(c=>(bool)c&&c.GetType().FullName=="UnityEngine.ParticleSystem").ToArray();
+        slot.Particles=go.GetComponentsInChildren<Component>(true).Where(c=>c&&c.GetType().FullName=="UnityEngine.ParticleSystem").ToArray();
         foreach(var p in slot.Particles)
         {
             var main=p.GetType().GetProperty("main").GetValue(p,null);

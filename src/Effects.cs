@@ -210,7 +210,7 @@ namespace AscendantEnchantments
             System.Collections.IList queue = Queue.GetValue(p) as System.Collections.IList; if (queue == null) return null;
             // Returns the first queued entry with m_type 2 whose item is the current weapon, or
             // null.
-            foreach (object a in queue) if ((int)Convert.ToInt32(AccessTools.Field(a.GetType(), "m_type").GetValue(a)) == 2 && AccessTools.Field(a.GetType(), "m_item").GetValue(a) == p.GetCurrentWeapon()) return a;
+            foreach (object a in queue) if (Convert.ToInt32(AccessTools.Field(a.GetType(), "m_type").GetValue(a)) == 2 && AccessTools.Field(a.GetType(), "m_item").GetValue(a) == p.GetCurrentWeapon()) return a;
             return null;
         }
         internal static bool Active(Player p)

@@ -360,7 +360,7 @@ internal static class Runtime
 					// The impact point is read before the strike damages the target.
 					var hit = s.Target.GetCenterPoint();
 					StrikeSpear(s);
-					Net.Visual("AAE_SpearImpact", hit, scale: .8f, duration: .55f);
+					Net.Visual(Visuals.SpearImpact, hit, scale: .8f, duration: .55f);
 					Net.Sound("Spear", hit);
 					Net.Motion(s.Id, "HastielRageborn_Projectile", hit, null, 0, 0, true);
 					spears.RemoveAt(i);
@@ -448,7 +448,7 @@ internal static class Runtime
 		var current = Plugin.Snapshot(p, weapon, false);
 		if (current == null || current.Kind != Kind.Chariot)
 		{
-			weapon.m_customData.Remove("aae_chariot_loaded");
+			weapon.m_customData.Remove(ChariotStorage.Key);
 			return;
 		}
 		// When the shell is already restored for this item, the loaded state and glint are not
@@ -578,8 +578,8 @@ internal static class Runtime
 				Later(r.Delay, () =>
 				{
 					Area(s, point, r.Multiplier, r.Radius);
-					Net.Visual("AAE_QuelImpact", point, duration: 1, scale: 1.35f);
-					Net.Visual("AAE_IceShock", point, duration: .6f, scale: r.Radius);
+					Net.Visual(Visuals.QuelImpact, point, duration: 1, scale: 1.35f);
+					Net.Visual(Visuals.IceShock, point, duration: .6f, scale: r.Radius);
 					Net.Sound("Ice", point);
 					RulerField.Start(s, point);
 				});
@@ -628,7 +628,7 @@ internal static class Runtime
 			return;
 		var r = Plugin.Rule(s.Kind);
 		var pos = c.GetCenterPoint();
-		Net.Visual("AAE_Ignition", pos - Vector3.up*.5f, new Color(1,.35f,.04f,.65f), r.Delay, 1.8f, c.GetZDOID());
+		Net.Visual(Visuals.Ignition, pos - Vector3.up*.5f, new Color(1,.35f,.04f,.65f), r.Delay, 1.8f, c.GetZDOID());
 		Later(r.Delay, () =>
 		{
 			// The blast follows the creature if it still exists; otherwise it uses the spot where
@@ -636,9 +636,9 @@ internal static class Runtime
 			if (c) pos = c.GetCenterPoint();
 			var targets = Enemies(pos, r.Radius);
 			Area(s, pos, r.Multiplier, r.Radius);
-			Net.Visual("AAE_FlameExplosion", pos, new Color(1,.4f,.06f,.65f), 1.1f, 1.35f);
-			Net.Visual("AAE_FlameBurst", pos, new Color(1,.6f,.08f,.75f), .55f, 1.1f);
-			Net.Visual("AAE_FlameShock", pos, duration: .45f, scale: r.Radius);
+			Net.Visual(Visuals.FlameExplosion, pos, new Color(1,.4f,.06f,.65f), 1.1f, 1.35f);
+			Net.Visual(Visuals.FlameBurst, pos, new Color(1,.6f,.08f,.75f), .55f, 1.1f);
+			Net.Visual(Visuals.FlameShock, pos, duration: .45f, scale: r.Radius);
 			Net.Sound("Explosion", pos);
 			foreach (var t in targets)
 				Chain(s, t, visited, depth + 1);
@@ -666,7 +666,7 @@ internal static class Runtime
 	private static void Field(Stamp s, Vector3 pos, bool healing)
 	{
 		var r = Plugin.Rule(s.Kind);
-		Net.Visual(healing ? "AAE_OracleField" : "Prisvallia_Aoe", pos + Vector3.up*(healing?.18f:0), duration: r.Duration);
+		Net.Visual(healing ? Visuals.OracleField : "Prisvallia_Aoe", pos + Vector3.up*(healing?.18f:0), duration: r.Duration);
 		// Ticks at whole seconds 1 to floor(Duration). For example, a Duration of 5.5 gives 5
 		// ticks.
 		for (var i = 1; i <= Math.Floor(r.Duration); ++i)
@@ -752,7 +752,7 @@ internal static class Runtime
 			{
 				var missile = new Missile {
 					Id = Net.NextTicket(), Stamp = s.Copy(), Target = target, Goal = point,
-					Mult = r.SecondaryMultiplier, Visual = "AAE_AnnihilationRound",
+					Mult = r.SecondaryMultiplier, Visual = Visuals.Annihilation,
 					Position = point + Vector3.up * (20 + index * 3)
 						+ Quaternion.Euler(0, (s.Ticket*137.508f + index*120)%360, 0)
 						* Vector3.forward * (10 + index * 2),
