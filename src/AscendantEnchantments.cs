@@ -17,8 +17,7 @@ using UnityEngine.Rendering;
 
 namespace AscendantEnchantments
 {
-#region Plugin
-/// <summary>Reliability-only multiplayer envelope; combat policy is unchanged.</summary>
+/// <summary>Routed RPCs between peers: hit confirmations, visuals, sounds and the settings sync.</summary>
 internal static class Net
 {
     private static ZRoutedRpc router;
@@ -291,7 +290,7 @@ internal static class Compatibility
     /// </summary>
     private static void KeepNativeAttacks(ItemDrop.ItemData __0,ref bool __result){ if(__result&&Protected(__0)) __result=false; }
 }
-/// <summary>Ticketed reload boundary: a reload fires once per ticket and is marked ready when granted.</summary>
+/// <summary>A reload fires once per ticket and is marked ready when granted.</summary>
 internal sealed class ReloadCredit
 {
     internal long Ticket { get; private set; }
@@ -322,5 +321,4 @@ internal static class ReloadPolicy
     internal static float AcceleratedDeadline(float duration, float elapsed, float speed)
         => elapsed + Math.Max(0f, duration - elapsed) / Math.Max(1f,speed);
 }
-#endregion
 }

@@ -563,11 +563,7 @@ internal static class Runtime
 		}
 		// Chariot, Oracle and Gale have no on-hit proc; they are driven by activation or their own
 		// hooks.
-		if (s.Kind == Kind.Chariot)
-		{
-			return;
-		}
-		if (s.Kind == Kind.Oracle || s.Kind == Kind.Gale)
+		if (s.Kind == Kind.Chariot || s.Kind == Kind.Oracle || s.Kind == Kind.Gale)
 			return;
 		if (UnityEngine.Random.value >= r.Chance)
 			return;
