@@ -24,7 +24,7 @@ internal static class LavaPolicy { internal static bool IsLavaExplosion(string p
 /// Kind names are lowercased for text keys, so FlameKing yields $aae_flameking; only that kind's
 /// weapon at Ancient rarity qualifies.
 /// </summary>
-internal static class DefinitionDefaults { internal static string Create(Kind kind,Rule rule)=>JsonConvert.SerializeObject(new{Type="AAE_"+kind.ToString(),DisplayText="$aae_"+kind.ToString().ToLowerInvariant(),Description="$aae_"+kind.ToString().ToLowerInvariant()+"_desc",Requirements=new{AllowedItemNames=new[]{rule.Weapon},AllowedRarities=new[]{"Ancient"},ExclusiveSelf=true},SelectionWeight=.3,CanBeRunified=false,Prefixes=new[]{"$aae_"+kind.ToString().ToLowerInvariant()},Suffixes=new string[0]},Formatting.Indented); }
+internal static class DefinitionDefaults { internal static string Create(Kind kind,Rule rule)=>JsonConvert.SerializeObject(new{Type=Plugin.Effect(kind),DisplayText="$aae_"+kind.ToString().ToLowerInvariant(),Description="$aae_"+kind.ToString().ToLowerInvariant()+"_desc",Requirements=new{AllowedItemNames=new[]{rule.Weapon},AllowedRarities=new[]{"Ancient"},ExclusiveSelf=true},SelectionWeight=.3,CanBeRunified=false,Prefixes=new[]{"$aae_"+kind.ToString().ToLowerInvariant()},Suffixes=new string[0]},Formatting.Indented); }
 /// <summary>
 /// Runs last so it sees resistance-adjusted values: a generated FlameKing hit with 30 fire and 10
 /// plain ends as 40 plain and 0 fire.

@@ -286,11 +286,11 @@ internal static class RulerField
         long id = generation.Replace();
         Stamp stamp = hit.Copy();
         stamp.Special = true;
-        float remaining = rule.FieldDuration, multiplier = rule.FieldMultiplier, radius = rule.Radius;
-        Net.RulerField(stamp.Player, id, position, remaining);
+        float duration = rule.FieldDuration, multiplier = rule.FieldMultiplier, radius = rule.Radius;
+        Net.RulerField(stamp.Player, id, position, duration);
         // Ticks fall on whole seconds only; for example, a duration of 4.7 gives ticks at 1, 2, 3
         // and 4 seconds.
-        for (int second = 1; second <= Math.Floor(remaining); second++)
+        for (int second = 1; second <= Math.Floor(duration); second++)
             Runtime.Later(second, () => { if (generation.IsCurrent(id)) Runtime.Area(stamp, position, multiplier, radius); });
     }
 }
